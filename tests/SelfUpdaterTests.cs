@@ -67,9 +67,10 @@ public class SelfUpdaterTests {
 	[Fact]
 	public void RunInstallerStartsItInItsFolder() {
 		string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
-		File.WriteAllText(Path.Combine(folder, "Setup.sh"), "#!/bin/sh\necho > ran\n");
-		Process.Start("chmod", "+x " + Path.Combine(folder, "Setup.sh")).WaitForExit();
-		Assert.True(SelfUpdater.runInstaller(Path.Combine(folder, "Setup.sh")));
+		string script = Path.Combine(folder, "Setup.sh");
+		File.WriteAllText(script, "#!/bin/sh\necho > ran\n");
+		Process.Start("chmod", "+x " + script).WaitForExit();
+		Assert.True(SelfUpdater.runInstaller(script));
 		for(int i = 0; i < 50 && !File.Exists(Path.Combine(folder, "ran")); i++) {
 			Thread.Sleep(100);
 		}
