@@ -28,8 +28,11 @@ namespace DDay.Update {
 			Stream s = client.OpenRead(uri);
 			XmlDocument xmldoc = new XmlDocument();
 			xmldoc.XmlResolver = null;
-			xmldoc.Load(s);   // read the update version file
-			s.Close();
+			try {
+				xmldoc.Load(s);   // read the update version file
+			} finally {
+				s.Close();
+			}
 			string serverVersion = xmldoc.DocumentElement.GetAttribute("version");
 			int nServerVersion = Convert.ToInt32(serverVersion);
 			if( nServerVersion > currentBuildVersion ) {
