@@ -36,9 +36,9 @@ namespace DDay.Update {
 			string serverVersion = xmldoc.DocumentElement.GetAttribute("version");
 			int nServerVersion = Convert.ToInt32(serverVersion);
 			if( nServerVersion > currentBuildVersion ) {
-				XmlNodeList nodewNew = xmldoc.DocumentElement.ChildNodes;
-				if(nodewNew != null && nodewNew.Count > 0) {
-					XmlNode nodeOne = nodewNew[0];
+				XmlNodeList nodesNew = xmldoc.DocumentElement.ChildNodes;
+				if(nodesNew != null && nodesNew.Count > 0) {
+					XmlNode nodeOne = nodesNew[0];
 					if(nodeOne != null) {
 						XmlAttribute attrName = nodeOne.Attributes["name"];
 						if(attrName != null) {
